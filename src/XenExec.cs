@@ -11,6 +11,7 @@ namespace XenExecAPP
     #region Main 
     static void Main(string[] args)
     {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
         string Host;
         int Port = 80;
