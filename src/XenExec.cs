@@ -49,9 +49,11 @@ namespace XenExecAPP
                 }
                 session.logout();
                 }
-                catch
+                catch (Exception e)
                 {
                     Console.WriteLine("No se ha podido conectar");
+                    Console.WriteLine(e.Message);
+                    Environment.ExitCode = 1;
                 }
         }
         else
@@ -83,7 +85,7 @@ namespace XenExecAPP
             Uri.EscapeDataString(task.opaque_ref));
 
         // Log file 
-        StreamWriter log = new StreamWriter(Salida, false, Encoding.GetEncoding(437));
+        using StreamWriter log = new StreamWriter(Salida, false, Encoding.GetEncoding(437));
         //Exportation via HTTP
         WebClient webClient = new WebClient();
         webClient.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; .NET CLR 1.0.3705;)");

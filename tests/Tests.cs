@@ -20,7 +20,6 @@ public class XenExecTests
             Thread.Sleep(100);
     }
 
-    // XenExec's Main as root on 127.0.0.1; returns its output.
     static string Run(params string[] args)
     {
         StringWriter console = new StringWriter();
@@ -49,8 +48,9 @@ public class XenExecTests
     [Fact]
     public void WrongPasswordOrUnknownVmCannotConnect()
     {
-        Assert.Equal("No se ha podido conectar", Run("bad", "Exportar", "vm-1", file, log));
-        Assert.Equal("No se ha podido conectar", Run("secret", "Exportar", "vm-2", file, log));
+        Assert.Equal("No se ha podido conectar\nSESSION_AUTHENTICATION_FAILED", Run("bad", "Exportar", "vm-1", file, log));
+        Assert.Equal("No se ha podido conectar\nUUID_INVALID", Run("secret", "Exportar", "vm-2", file, log));
+        Assert.Equal(1, System.Environment.ExitCode);
     }
 
     [Fact]

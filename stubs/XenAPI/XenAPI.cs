@@ -29,11 +29,10 @@ namespace XenAPI
 
     internal JsonElement Call(string method, params string[] args)
     {
-        // Once logged in, the session reference goes first.
         object request = new { jsonrpc = "2.0", method = method, @params = uuid == null ? args : args.Prepend(uuid), id = 1 };
         JsonElement reply = client.PostAsJsonAsync(Url + "/jsonrpc", request).Result.Content.ReadFromJsonAsync<JsonElement>().Result;
         if (reply.TryGetProperty("error", out JsonElement error))
-            throw new Exception(error.ToString());
+            throw new Exception(error.GetProperty("message").GetString());
         return reply.GetProperty("result");
     }
 
@@ -45,7 +44,6 @@ namespace XenAPI
     public void logout()
     {
         Call("session.logout");
-        uuid = null;
     }
     }
 
