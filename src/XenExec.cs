@@ -73,7 +73,7 @@ namespace XenExecAPP
         XenRef<VM> vm = VM.get_by_uuid(session, vmUUID);
         VM vmRecord = VM.get_record(session, vm);
 
-        task = XenAPI.Task.create(session, string.Format("Xen Backup"), string.Format("Xen Backup Exporting {0}", vmUUID));
+        task = Task.create(session, "Xen Backup", string.Format("Xen Backup Exporting {0}", vmUUID));
 
 
         UriBuilder exportUrl = new UriBuilder(session.Url);
@@ -100,7 +100,7 @@ namespace XenExecAPP
             log.WriteLine("Failure");
             log.WriteLine(webException.Message);
             if (webException.InnerException != null)
-                log.WriteLine(webException.InnerException.Message.ToString());
+                log.WriteLine(webException.InnerException.Message);
                             
         }
         catch (NotSupportedException notException)
