@@ -103,10 +103,10 @@ namespace XenExecAPP
                 log.WriteLine(webException.InnerException.Message);
                             
         }
-        catch (NotSupportedException notException)
+        catch (NotSupportedException notSupportedException)
         {
             log.WriteLine("Failure");
-            log.WriteLine(notException.Message);
+            log.WriteLine(notSupportedException.Message);
         }
         
         // Task status
